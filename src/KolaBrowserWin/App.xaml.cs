@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace KolaBrowserWin;
+
+public partial class App : Application
+{
+}
