@@ -44,18 +44,10 @@ public sealed class LicenseManager
 
     public async Task<(bool ok, string? error)> ActivateAsync(string code)
     {
-        HttpResponseMessage resp;
         try
         {
-            resp = await Http.PostAsJsonAsync(_server + "/activate",
+            using var resp = await Http.PostAsJsonAsync(_server + "/activate",
                 new { LicenseCode = code, DeviceName = Environment.MachineName }, Json);
-        }
-        catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
-        {
-            return (false, "Lisans sunucusuna ulaşılamadı.");
-        }
-        using (resp)
-        {
             if (resp.StatusCode != HttpStatusCode.OK)
             {
                 try { return (false, (await resp.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString()); }
@@ -65,6 +57,10 @@ public sealed class LicenseManager
             Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
             File.WriteAllText(_file, JsonSerializer.Serialize(device, Json));
             return (true, null);
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+        {
+            return (false, "Lisans sunucusuna ulaşılamadı.");
         }
     }
 
