@@ -42,7 +42,10 @@ public sealed class TunnelTests : IDisposable
         return seen;
     }
 
-    /// <summary>Her isteğe, aldığı istek satırını gövde olarak döndüren küçük bir HTTP sunucusu.</summary>
+    /// <summary>
+    /// Her isteğe, aldığı istek satırını gövde olarak döndüren küçük bir HTTP sunucusu;
+    /// istek "Connection: close" demedikçe bağlantıyı açık tutar (keep-alive).
+    /// </summary>
     private static int StartEchoServer()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -53,13 +56,18 @@ public sealed class TunnelTests : IDisposable
             {
                 using var c = await listener.AcceptTcpClientAsync();
                 var s = c.GetStream();
-                var head = "";
                 var buf = new byte[4096];
-                int n;
-                while (!head.Contains("\r\n\r\n") && (n = await s.ReadAsync(buf)) > 0) head += Encoding.ASCII.GetString(buf, 0, n);
-                var body = head.Split("\r\n")[0];
-                await s.WriteAsync(Encoding.ASCII.GetBytes(
-                    $"HTTP/1.1 200 OK\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n{body}"));
+                for (var close = false; !close;)
+                {
+                    var head = "";
+                    int n;
+                    while (!head.Contains("\r\n\r\n") && (n = await s.ReadAsync(buf)) > 0) head += Encoding.ASCII.GetString(buf, 0, n);
+                    if (!head.Contains("\r\n\r\n")) break;
+                    close = head.Contains("Connection: close", StringComparison.OrdinalIgnoreCase);
+                    var body = head.Split("\r\n")[0];
+                    await s.WriteAsync(Encoding.ASCII.GetBytes(
+                        $"HTTP/1.1 200 OK\r\nContent-Length: {body.Length}\r\n{(close ? "Connection: close\r\n" : "")}\r\n{body}"));
+                }
             }
         });
         return ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -80,9 +88,16 @@ public sealed class TunnelTests : IDisposable
         Assert.StartsWith("HTTP/1.1 200 OK", get);
         Assert.EndsWith("GET /sayfa?q=1 HTTP/1.1", get);
 
-        var connect = TestEnv.Proxy($"CONNECT 127.0.0.1:{web} HTTP/1.1\r\n\r\nGET /gizli HTTP/1.1\r\nHost: x\r\n\r\n");
+        var connect = TestEnv.Proxy($"CONNECT 127.0.0.1:{web} HTTP/1.1\r\n\r\nGET /gizli HTTP/1.1\r\nHost: x\r\nConnection: close\r\n\r\n");
         Assert.StartsWith("HTTP/1.1 200 Connection Established\r\n\r\nHTTP/1.1 200 OK", connect);
         Assert.EndsWith("GET /gizli HTTP/1.1", connect);
+
+        // Tarayıcı gibi köprüye açık tuttuğu bağlantıyı yeniden kullanan bir istemci:
+        // ikinci sunucuya giden istek birinci sunucuya akmamalı.
+        var other = StartEchoServer();
+        using var browser = new HttpClient(new HttpClientHandler { Proxy = new WebProxy("http://127.0.0.1:8888") });
+        Assert.Equal("GET /bir HTTP/1.1", browser.GetStringAsync($"http://127.0.0.1:{web}/bir").Result);
+        Assert.Equal("GET /iki HTTP/1.1", browser.GetStringAsync($"http://127.0.0.1:{other}/iki").Result);
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -95,7 +96,10 @@ public sealed class HttpToSocksBridge
                 var path = (string.IsNullOrEmpty(uri.AbsolutePath) ? "/" : uri.AbsolutePath) + uri.Query;
                 var firstLine = $"{first[0]} {path} {first[2]}";
                 var rest = headText.Contains("\r\n") ? headText[(headText.IndexOf("\r\n", StringComparison.Ordinal) + 2)..] : "";
-                var rewritten = firstLine + "\r\n" + rest;
+                // Bağlantı tek isteğe bağlı: sunucu cevaptan sonra kapatsın ki tarayıcı
+                // sonraki isteği (başka bir hosta olabilir) bu bağlantıdan göndermesin.
+                rest = Regex.Replace(rest, @"^(Proxy-)?Connection:.*\r\n", "", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+                var rewritten = firstLine + "\r\nConnection: close\r\n" + rest;
                 var us = up.GetStream();
                 var rb = Encoding.ASCII.GetBytes(rewritten);
                 us.Write(rb, 0, rb.Length);
