@@ -45,8 +45,7 @@ public sealed class HttpToSocksBridge
             TcpClient client;
             try { client = await _listener!.AcceptTcpClientAsync(); }
             catch { if (!_running) break; continue; }
-            TcpClient c = client;
-            _ = Task.Run(() => Handle(c));
+            _ = Task.Run(() => Handle(client));
         }
     }
 
@@ -108,26 +107,25 @@ public sealed class HttpToSocksBridge
 
             // Yarım-kapatma: bir yön biterince ters yön EOF alır, her ikisi
             // bittiğinde her ikisini de kapat.
-            var upref = up;
-            var urefs = new[] { 2 };
+            var openPipes = new[] { 2 };
             Task.Run(() =>
             {
-                try { Pipe(stream, upref.GetStream()); }
+                try { Pipe(stream, up.GetStream()); }
                 catch { }
                 finally
                 {
-                    try { upref.Client.Shutdown(SocketShutdown.Send); } catch { }
-                    if (Interlocked.Decrement(ref urefs[0]) == 0) { try { client.Close(); } catch { } try { upref.Close(); } catch { } }
+                    try { up.Client.Shutdown(SocketShutdown.Send); } catch { }
+                    if (Interlocked.Decrement(ref openPipes[0]) == 0) { try { client.Close(); } catch { } try { up.Close(); } catch { } }
                 }
             });
             Task.Run(() =>
             {
-                try { Pipe(upref.GetStream(), stream); }
+                try { Pipe(up.GetStream(), stream); }
                 catch { }
                 finally
                 {
                     try { client.Client.Shutdown(SocketShutdown.Send); } catch { }
-                    if (Interlocked.Decrement(ref urefs[0]) == 0) { try { client.Close(); } catch { } try { upref.Close(); } catch { } }
+                    if (Interlocked.Decrement(ref openPipes[0]) == 0) { try { client.Close(); } catch { } try { up.Close(); } catch { } }
                 }
             });
         }
